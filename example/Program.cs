@@ -2,7 +2,6 @@
 // players, its own suits and More Suits' ones; Herobrine loads the skins; frames run; the local player
 // puts on a suit; frames run. Options: --players N, --suit NAME, --username NAME, --toomanysuits.
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using Kittenji.HerobrineMod.Networking;
 using Kittenji.HerobrineMod.Skins;
@@ -40,9 +39,11 @@ GameNetworkManager.Instance = new GameNetworkManager { localPlayerController = l
 Console.WriteLine($"Herobrine loaded the local skin: {((MinecraftPlayerNetworking)local.GetComponent(typeof(MinecraftPlayerNetworking))).skin.texture.name}");
 
 RunFrames();
-foreach (UnlockableSuit suit in Resources.FindObjectsOfTypeAll<UnlockableSuit>())
+UnlockableSuit[] rack = Resources.FindObjectsOfTypeAll<UnlockableSuit>();
+foreach (UnlockableSuit suit in rack)
     Console.WriteLine($"Rack: {suit.gameObject.name} {RackState(suit)}");
-if (tooManySuits) PrintTooManySuitsPage();
+if (tooManySuits)
+    Console.WriteLine($"TooManySuits page: {string.Join(", ", rack.Where(suit => RackState(suit) == "shown").Select(suit => suit.gameObject.name))}");
 
 if (Option("--suit") is string suitName)
 {
@@ -71,8 +72,3 @@ static string RackState(UnlockableSuit suit)
         .. suit.GetComponentsInChildren<InteractTrigger>(true).Select(trigger => trigger.enabled && trigger.interactable)];
     return on.All(value => value) ? "shown" : on.Any(value => value) ? "partly shown" : "hidden";
 }
-
-// Kept out of line so that the TooManySuits assembly is only loaded when it is installed.
-[MethodImpl(MethodImplOptions.NoInlining)]
-static void PrintTooManySuitsPage() =>
-    Console.WriteLine($"TooManySuits page: {string.Join(", ", TooManySuits.TooManySuits.SuitManager.GetUnlockedSuits().Select(suit => suit.gameObject.name))}");

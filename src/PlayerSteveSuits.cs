@@ -376,7 +376,7 @@ public sealed class PlayerSkinApplicator : MonoBehaviour
         if (!Plugin.TryPlayerNumber(Plugin.Normalize(SuitName), out int number))
         {
             int id = Owner == null ? -1 : Owner.currentSuitID;
-            System.Collections.Generic.List<UnlockableItem> unlockables = StartOfRound.Instance?.unlockablesList?.unlockables;
+            List<UnlockableItem> unlockables = StartOfRound.Instance?.unlockablesList?.unlockables;
             if (unlockables == null || id < 0 || id >= unlockables.Count || !Plugin.TryPlayerNumber(Plugin.Normalize(unlockables[id].unlockableName), out number))
                 return;
         }

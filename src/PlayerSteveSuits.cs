@@ -204,8 +204,8 @@ public sealed class Plugin : BaseUnityPlugin
         if (!_tooManySuitsPatched) return;
         try
         {
-            Type suitManagerType = AccessTools.TypeByName("TooManySuits.TooManySuits");
-            object manager = AccessTools.PropertyGetter(suitManagerType, "SuitManager")?.Invoke(null, null);
+            Type tooManySuitsType = AccessTools.TypeByName("TooManySuits.TooManySuits");
+            object manager = AccessTools.PropertyGetter(tooManySuitsType, "SuitManager")?.Invoke(null, null);
             AccessTools.Method(manager?.GetType(), "UpdateSuits")?.Invoke(manager, null);
         }
         catch (Exception exception)
